@@ -95,7 +95,7 @@ namespace CP3APIDotNet.Utility
             }
 
             // 環境変数のPathを取得
-            string env = Environment.GetEnvironmentVariable("path", EnvironmentVariableTarget.Process);
+            string env = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Process);
 
             // 環境変数にまだセットしていなければ追加
             if (false == env.Contains(directory))
@@ -106,7 +106,7 @@ namespace CP3APIDotNet.Utility
                 // child processes started later inherit this value. The Contains test above is a
                 // substring match, so a longer entry that contains this folder also counts as
                 // present.
-                Environment.SetEnvironmentVariable("path", env, EnvironmentVariableTarget.Process);
+                Environment.SetEnvironmentVariable("PATH", env, EnvironmentVariableTarget.Process);
             }
         }
         #endregion
@@ -332,7 +332,7 @@ namespace CP3APIDotNet.Utility
                 {
                     if (param.GetType() == System.Type.GetType("System.IntPtr"))
                     {
-                        paramMsg += string.Format("{0:X}", param) + "/";
+                        paramMsg += string.Format("{0:X}", ((IntPtr)param).ToInt64()) + "/";
                     }
                     else {
                         paramMsg += param.ToString() + "/";
