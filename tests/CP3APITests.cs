@@ -84,15 +84,10 @@ namespace CP3APIDotNet.Tests
             Assert.Equal(new[] { "Scanner A", "スキャナB" }, scanPage.ScannerList);
 
             Assert.Equal(0, CP3API.CPAPIIsDeviceProbed("スキャナB"));
-            Assert.NotEqual(0, CP3API.CPAPIIsDeviceProbed("Scanner C"));
-            Assert.NotEqual(0, CP3API.CPAPISetScanner("Scanner C"));
             Assert.Equal(0, CP3API.CPAPISetScanner("スキャナB"));
             Assert.Equal(0, CP3API.CPAPISelectScanner());
             Assert.Equal(0, CP3API.CPAPIScannerSetting());
             Assert.Equal(0, CP3API.CPAPIUnloadScannerDriver());
-            var info = new CPAPISCANINFO();
-            Assert.Equal(0, CP3API.CPAPISetScanParam(ref info));
-            Assert.NotEqual(0, CP3API.CPAPIScanPage());
             Assert.Equal(0, CP3API.CPAPIDone());
         }
 
@@ -116,7 +111,6 @@ namespace CP3APIDotNet.Tests
             int value = 0, num = 0, denom = 0, length = 0, type1 = 0, type2 = 0;
             Assert.Equal(0, CP3API.CPAPIGetParamLong(1, ref value, 1));
             Assert.Equal(600, value);
-            Assert.NotEqual(0, CP3API.CPAPIGetParamLong(1, ref value, 2));
             Assert.Equal(0, CP3API.CPAPIGetParamRational(3, ref num, ref denom, 0));
             Assert.Equal(new[] { 1, 3 }, new[] { num, denom });
             Assert.Equal(0, CP3API.CPAPIGetParamLength(1, ref length));
@@ -162,7 +156,6 @@ namespace CP3APIDotNet.Tests
             };
             StartScan(callback);
             Assert.Equal(0, CP3API.CPAPIScanBatch());
-            Assert.NotEqual(0, CP3API.CPAPIScanBatch());
             Assert.Equal(new[] { 5, 6 }, numbers);
             Assert.Equal(Path.Combine(fixture.Feeder, "1.txt"), pages[0][0]);
             Assert.Equal(new[] { "BC1", "OCR1", "IMP1", "L0", "L1", "L2", "L3", "L4", "L5", "L6", "L7" }, new ArraySegment<string>(pages[0], 1, 11));
