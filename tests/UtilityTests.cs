@@ -31,13 +31,26 @@ namespace CP3APIDotNet.Tests
         static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);
 
         [Fact]
-        public void OutInfoWritesTheCallAndOneLinePerFieldWithPasswordsMasked()
+        public void OutInfoWritesTheCallWithPasswordsMaskedAndLevelsChooseWarningsAndErrors()
         {
             string mark = Guid.NewGuid().ToString("N");
             var info = new CPAPISCANINFO { lpszProfile = mark, lpszUserPassword = "user" + mark, lpszOwnerPassword = "owner" + mark };
 
             Traceable.OutInfo("info " + mark, "Caller", "Method", new object[] { 3, info });
             Traceable.OutWarning("warning " + mark);
+            Traceable.OutError("error " + mark);
+            var level = (System.Diagnostics.TraceSwitch)typeof(Traceable)
+                .GetField("tSwitch", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            level.Level = System.Diagnostics.TraceLevel.Error;
+            try
+            {
+                Traceable.OutWarning("unwanted " + mark);
+                Traceable.OutError("only " + mark);
+            }
+            finally
+            {
+                level.Level = System.Diagnostics.TraceLevel.Info;
+            }
 
             string[] lines = TraceLog.Read().Split(new[] { Environment.NewLine }, StringSplitOptions.None);
             int call = Array.FindIndex(lines, l => l.Contains("\tinfo " + mark + "-- Caller.Method(3/CP3APIDotNet.CPAPISCANINFO/)\t"));
@@ -51,7 +64,10 @@ namespace CP3APIDotNet.Tests
             Assert.Contains("\t\tlpszUserPassword[String]:********\t", lines[call + 7]);
             Assert.Contains("\t\tlpszOwnerPassword[String]:********\t", lines[call + 8]);
             Assert.DoesNotContain(lines, l => l.Contains("user" + mark) || l.Contains("owner" + mark));
-            Assert.DoesNotContain(lines, l => l.Contains("warning " + mark));
+            Assert.Contains(lines, l => l.EndsWith("\twarning " + mark + "\t"));
+            Assert.Contains(lines, l => l.EndsWith("\terror " + mark + "\t"));
+            Assert.Contains(lines, l => l.EndsWith("\tonly " + mark + "\t"));
+            Assert.DoesNotContain(lines, l => l.Contains("unwanted " + mark));
         }
 
         [Fact]

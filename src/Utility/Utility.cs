@@ -237,12 +237,11 @@ namespace CP3APIDotNet.Utility
                         = new System.Diagnostics.TextWriterTraceListener(fs);
 
                     // The listener exists for this one write only. Trace.WriteLine also reaches
-                    // every other registered listener, and Trace.Close closes all of them, not
-                    // only this one.
+                    // every other registered listener; only this one is closed.
                     System.Diagnostics.Trace.Listeners.Add(writer);
                     System.Diagnostics.Trace.WriteLine(msg);
                     System.Diagnostics.Trace.Flush();
-                    System.Diagnostics.Trace.Close();
+                    writer.Close();
                     // Removed before fs is disposed, so later Trace writes do not reach a closed
                     // stream.
                     System.Diagnostics.Trace.Listeners.Remove(writer);
@@ -260,11 +259,14 @@ namespace CP3APIDotNet.Utility
         {
             String sRet = String.Empty;
 
-            // Writes only when the level is exactly Error. At any other level sRet stays empty,
-            // and Out is still called with it.
+            // Writes at switch levels Error, Warning, Info and Verbose. When the switch is Off
+            // sRet stays empty, and Out is still called with it.
             switch (tSwitch.Level)
             {
                 case System.Diagnostics.TraceLevel.Error:
+                case System.Diagnostics.TraceLevel.Warning:
+                case System.Diagnostics.TraceLevel.Info:
+                case System.Diagnostics.TraceLevel.Verbose:
                     System.Diagnostics.Trace.WriteLine(msg);
                     sRet = CreateLine(msg, System.Diagnostics.TraceLevel.Error);
                     break;
@@ -282,9 +284,10 @@ namespace CP3APIDotNet.Utility
             String sRet = String.Empty;
             switch (tSwitch.Level)
             {
-                // Written at switch levels Warning and Error only. Info and Verbose skip warnings.
+                // Written at switch levels Warning, Info and Verbose. Error skips warnings.
                 case System.Diagnostics.TraceLevel.Warning:
-                case System.Diagnostics.TraceLevel.Error:
+                case System.Diagnostics.TraceLevel.Info:
+                case System.Diagnostics.TraceLevel.Verbose:
                     sRet = CreateLine(msg, System.Diagnostics.TraceLevel.Warning);
                     break;
             }
