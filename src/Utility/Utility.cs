@@ -333,7 +333,7 @@ namespace CP3APIDotNet.Utility
             {
                 if (param != null)
                 {
-                    if (param.GetType() == System.Type.GetType("System.IntPtr"))
+                    if (param.GetType() == typeof(IntPtr))
                     {
                         paramMsg += string.Format("{0:X}", ((IntPtr)param).ToInt64()) + "/";
                     }
