@@ -135,9 +135,7 @@ namespace CP3APIDotNet.Utility
                     memData.Add(*pC);
                     memData.Add(*(pC + 1));
                 }
-                byte[] byteArray = new byte[memData.Count];
-                memData.CopyTo(byteArray);
-                strResult = System.Text.Encoding.Unicode.GetString(byteArray);
+                strResult = System.Text.Encoding.Unicode.GetString(memData.ToArray());
             }
             return strResult;
         }
@@ -146,19 +144,14 @@ namespace CP3APIDotNet.Utility
         {
             // A zero pointer gives a default struct with dwSize 0 and all strings null.
             if (ptrImage == 0) return new CPAPIIMAGEINFO();
-            CPAPIIMAGEINFO info = new CPAPIIMAGEINFO();
-            IntPtr ptr = (IntPtr)ptrImage;
-            info = (CPAPIIMAGEINFO)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(CPAPIIMAGEINFO));
-            return info;
+            return (CPAPIIMAGEINFO)System.Runtime.InteropServices.Marshal.PtrToStructure((IntPtr)ptrImage, typeof(CPAPIIMAGEINFO));
         }
 
         public static string[] GetStringsFromCPAPIIMAGEINFO(int ptrImage) {
             string[] retStr = new string[12];
             // Returns null for a zero pointer, unlike GetImageFromMemory.
             if ( ptrImage == 0 ) return null;
-            CPAPIIMAGEINFO info = new CPAPIIMAGEINFO();
-            IntPtr ptr = (IntPtr)ptrImage;
-            info = (CPAPIIMAGEINFO)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(CPAPIIMAGEINFO));
+            CPAPIIMAGEINFO info = (CPAPIIMAGEINFO)System.Runtime.InteropServices.Marshal.PtrToStructure((IntPtr)ptrImage, typeof(CPAPIIMAGEINFO));
             retStr[ 0] = info.lpszFileName;
             retStr[ 1] = info.lpszBarcode;
             retStr[ 2] = info.lpszOCR;
