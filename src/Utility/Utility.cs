@@ -88,10 +88,10 @@ namespace CP3APIDotNet.Utility
 
             // Cappe31.exeのレジストリ情報からパスを取得
             string keyPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\App Paths\Cappe31.EXE";
-            Object key = Microsoft.Win32.Registry.GetValue(keyPath, "Path", null);
-            if (key != null)
+            Object value = Microsoft.Win32.Registry.GetValue(keyPath, "Path", null);
+            if (value != null)
             {
-                directory = key.ToString();
+                directory = value.ToString();
             }
 
             // 環境変数のPathを取得
@@ -385,21 +385,21 @@ namespace CP3APIDotNet.Utility
             List<string> sRets = new List<String>();
             string msg = String.Empty;
             Type objType = info.GetType();
-            System.Reflection.FieldInfo[] fieldNm = objType.GetFields();
+            System.Reflection.FieldInfo[] fields = objType.GetFields();
 
-            for (int i = 0; i < fieldNm.Length; i++)
+            for (int i = 0; i < fields.Length; i++)
             {
-                object value = fieldNm[i].GetValue(info);
+                object value = fields[i].GetValue(info);
                 string valueString = (value == null) ? String.Empty : value.ToString();
                 // Any field whose name contains "Password", in any case, is masked, so
                 // lpszUserPassword and lpszOwnerPassword never reach the log.
-                if (fieldNm[i].Name.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (fields[i].Name.IndexOf("Password", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     valueString = "********";
                 }
                 msg = string.Format("\t{0}[{1}]:{2}",
-                        fieldNm[i].Name,
-                        fieldNm[i].FieldType.Name,
+                        fields[i].Name,
+                        fields[i].FieldType.Name,
                         valueString);
                 // Each field line gets its own timestamp prefix.
                 sRets.Add(CreateLine(msg, level));
